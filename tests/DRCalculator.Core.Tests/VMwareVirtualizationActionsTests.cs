@@ -73,7 +73,7 @@ namespace QUAMEREL.DRCalculator.Core.Tests
             var actions = Connect("vc-measure");
             var vms = actions.GetVm();
             var byName = vms.ToDictionary(v => v.Name);
-            foreach (var (name, bootOrder) in new[] { ("first", 1), ("second", 2), ("notRunning", 1) })
+            foreach (var (name, bootOrder) in new[] { ("first", 1), ("second", 2), ("notRunning", 1), ("noHostName", 1) })
             {
                 byName[name].Checked = true;
                 byName[name].BootOrder = (short) bootOrder;
@@ -87,7 +87,11 @@ namespace QUAMEREL.DRCalculator.Core.Tests
             Assert.True(minutes > 0);
             Assert.Equal(RunStatus.NONE, byName["unchecked"].RunStatus);
             Assert.Equal(RunStatus.ERROR, byName["notRunning"].RunStatus);
+            Assert.Equal(RunStatus.ERROR, byName["noHostName"].RunStatus);
+            Assert.Equal("ERROR: Hearbeat not running", byName["noHostName"].RunMessage);
             var after = actions.GetVm().ToDictionary(v => v.Name);
+            Assert.Equal($"Current virtual machine with key {after["notRunning.quamerel.rta"].Moref} does not have VMware tools running",
+                byName["notRunning"].RunMessage);
             Assert.DoesNotContain("first.quamerel.rta", after.Keys);
             Assert.DoesNotContain("second.quamerel.rta", after.Keys);
             Assert.Equal(new[] { "kept" }, SnapshotNames(after["first"]));

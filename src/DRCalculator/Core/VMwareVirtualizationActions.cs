@@ -291,14 +291,15 @@ namespace QUAMEREL.DRCalculator.Core
 
         /// <summary>
         /// Polls every 1.5 s until the guest reports a host name (and, with fullCheck, network
-        /// info). There is no overall limit: only a fourth refresh failure ends the loop. The
-        /// timeOut argument is not read.
+        /// info). Throws TimeoutException once timeOut milliseconds pass without a host name; a
+        /// fourth refresh failure also ends the loop.
         /// </summary>
         private void WaitForVirtualMachinePoweOn(VirtualMachine vm, int timeOut, bool fullCheck)
         {
             try
             {
                 int retries = 3;
+                var waited = Stopwatch.StartNew();
 
                 do
                 {
@@ -316,6 +317,8 @@ namespace QUAMEREL.DRCalculator.Core
                             throw;
                     }
 
+                    if (string.IsNullOrEmpty(vm.Guest.HostName) && waited.ElapsedMilliseconds >= timeOut)
+                        throw new TimeoutException();
                 } while (string.IsNullOrEmpty(vm.Guest.HostName) ||
                          (fullCheck && vm.Guest.Net == null));
                
@@ -337,7 +340,7 @@ namespace QUAMEREL.DRCalculator.Core
         {
             if (vm.Runtime.PowerState != VirtualMachinePowerState.poweredOn)
             {
-                throw new Exception(Messages.messageVMNotPowerOn);
+                throw new Exception(string.Format(Messages.messageVMNotPowerOn, vm.Runtime.PowerState));
             }
             if (vm.Guest.ToolsStatus != VirtualMachineToolsStatus.toolsOk &&
                 vm.Guest.ToolsStatus != VirtualMachineToolsStatus.toolsOld)
@@ -345,9 +348,9 @@ namespace QUAMEREL.DRCalculator.Core
                 switch (vm.Guest.ToolsStatus)
                 {
                     case VirtualMachineToolsStatus.toolsNotInstalled:
-                        throw new Exception(Messages.exceptionVMwareToolsNotInstalled);
+                        throw new Exception(string.Format(Messages.exceptionVMwareToolsNotInstalled, vm.MoRef.Value));
                     case VirtualMachineToolsStatus.toolsNotRunning:
-                        throw new Exception(Messages.exceptionVMwareToolsNotRunning);
+                        throw new Exception(string.Format(Messages.exceptionVMwareToolsNotRunning, vm.MoRef.Value));
                     default:
                         return;
                 }
