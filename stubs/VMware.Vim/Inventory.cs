@@ -196,7 +196,7 @@ namespace VMware.Vim
                 var vm = Vm(view.MoRef.Value);
                 var booted = vm.Booted;
                 var tools = booted ? vm.Source.ToolsStatus : VirtualMachineToolsStatus.toolsNotRunning;
-                var host = Ref("HostSystem", "host-1");
+                var runtime = new VirtualMachineRuntimeInfo { PowerState = vm.PowerState, Host = Ref("HostSystem", "host-1") };
                 view.Name = vm.Name;
                 view.Guest = new GuestInfo
                 {
@@ -208,9 +208,9 @@ namespace VMware.Vim
                 view.Summary = new VirtualMachineSummary
                 {
                     Guest = new VirtualMachineGuestSummary { ToolsStatus = tools },
-                    Runtime = new VirtualMachineRuntimeInfo { PowerState = vm.PowerState, Host = host }
+                    Runtime = runtime
                 };
-                view.Runtime = new VirtualMachineRuntimeInfo { PowerState = vm.PowerState, Host = host };
+                view.Runtime = runtime;
                 view.Snapshot = vm.Snapshots.Count == 0
                     ? null
                     : new VirtualMachineSnapshotInfo { RootSnapshotList = TreeView(vm.Snapshots) };
