@@ -122,6 +122,12 @@ namespace VMware.Vim
             return new ManagedObjectReference { Type = type, Value = value };
         }
 
+        /// <summary>Views and clones get their own copy of a card's connection settings.</summary>
+        private static VirtualDeviceConnectInfo Copy(VirtualDeviceConnectInfo connectable)
+        {
+            return new VirtualDeviceConnectInfo { Connected = connectable.Connected, StartConnected = connectable.StartConnected };
+        }
+
         private static Exception NotFound(string moref)
         {
             return new InvalidOperationException("The object '" + moref + "' has already been deleted or has not been completely created.");
@@ -221,7 +227,7 @@ namespace VMware.Vim
                         Device = vm.Cards.Select((c, i) => (VirtualDevice) new VirtualEthernetCard
                         {
                             Key = FirstCardKey + i,
-                            Connectable = new VirtualDeviceConnectInfo { Connected = c.Connected, StartConnected = c.StartConnected }
+                            Connectable = Copy(c)
                         }).ToArray()
                     }
                 };
@@ -257,11 +263,7 @@ namespace VMware.Vim
                     Moref = NewId("vm"),
                     Source = source,
                     BaseSnapshot = spec.Snapshot.Value,
-                    Cards = source.Cards.Select(c => new VirtualDeviceConnectInfo
-                    {
-                        Connected = c.Connected,
-                        StartConnected = c.StartConnected
-                    }).ToList()
+                    Cards = source.Cards.Select(Copy).ToList()
                 };
                 Vms.Add(clone);
                 return Ref("VirtualMachine", clone.Moref);
@@ -279,8 +281,7 @@ namespace VMware.Vim
                     var index = change.Device.Key - FirstCardKey;
                     if (index < 0 || index >= vm.Cards.Count)
                         throw new InvalidOperationException("No device with key " + change.Device.Key + ".");
-                    vm.Cards[index].Connected = change.Device.Connectable.Connected;
-                    vm.Cards[index].StartConnected = change.Device.Connectable.StartConnected;
+                    vm.Cards[index] = Copy(change.Device.Connectable);
                 }
             }
         }
