@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using QUAMEREL.DRCalculator.Core;
 using QUAMEREL.DRCalculator.Core.DTO;
 using VMware.Vim;
@@ -99,7 +101,7 @@ namespace QUAMEREL.DRCalculator.Core.Tests
         }
 
         [Fact]
-        public void CheckRta_CancelledBeforeStartMarksCheckedMachinesError()
+        public async Task CheckRta_CancelledBeforeStartOrDuringAGroupMarksCheckedMachinesError()
         {
             var actions = Connect("vc-cancel");
             var vms = actions.GetVm();
@@ -112,6 +114,28 @@ namespace QUAMEREL.DRCalculator.Core.Tests
 
             Assert.All(vms, v => Assert.Equal(RunStatus.ERROR, v.RunStatus));
             Assert.Equal(2, actions.GetVm().Count);
+
+            // Cancelled once the first group's machine is running: that machine finishes its own
+            // steps, the second group never starts.
+            var midway = Connect("vc-cancel");
+            var running = midway.GetVm();
+            running[0].Checked = true;
+            running[1].Checked = true;
+            running[1].BootOrder = 2;
+            var canceller = Task.Run(() =>
+            {
+                SpinWait.SpinUntil(() => running[0].RunStatus == RunStatus.RUNNING);
+                midway.GlobalCancellationToken.Cancel();
+            });
+
+            var minutes = midway.CheckRta(running);
+
+            await canceller;
+            Assert.True(minutes > 0);
+            Assert.All(running, v => Assert.Equal(RunStatus.ERROR, v.RunStatus));
+            var after = midway.GetVm();
+            Assert.DoesNotContain(after, v => v.Name.EndsWith(".quamerel.rta"));
+            Assert.Empty(SnapshotNames(after.Single(v => v.Name == running[1].Name)));
         }
 
         [Fact]

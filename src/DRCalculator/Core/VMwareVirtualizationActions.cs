@@ -542,7 +542,15 @@ namespace QUAMEREL.DRCalculator.Core
                     }
                 };
 
-                Parallel.ForEach(group, paOptions, processVm);
+                // Cancelled during the group: machines in flight finish, the rest never start.
+                try
+                {
+                    Parallel.ForEach(group, paOptions, processVm);
+                }
+                catch (OperationCanceledException)
+                {
+                    break;
+                }
             }
 
             // Cancellation marks every checked machine as an error, including those that already
