@@ -115,8 +115,8 @@ namespace QUAMEREL.DRCalculator.Core.Tests
             Assert.All(vms, v => Assert.Equal(RunStatus.ERROR, v.RunStatus));
             Assert.Equal(2, actions.GetVm().Count);
 
-            // Cancelled once the first group's machine is running: that machine finishes its own
-            // steps, the second group never starts.
+            // Cancelled once the first group's machine is running: that machine stops at its guest
+            // wait, the second group never starts.
             var midway = Connect("vc-cancel");
             var running = midway.GetVm();
             running[0].Checked = true;
@@ -134,8 +134,26 @@ namespace QUAMEREL.DRCalculator.Core.Tests
             Assert.True(minutes > 0);
             Assert.All(running, v => Assert.Equal(RunStatus.ERROR, v.RunStatus));
             var after = midway.GetVm();
-            Assert.DoesNotContain(after, v => v.Name.EndsWith(".quamerel.rta"));
+            Assert.Equal("ERROR: Timeout exceeded, code: 102", running[0].RunMessage);
+            Assert.DoesNotContain(after, v => v.Name == running[1].Name + ".quamerel.rta");
             Assert.Empty(SnapshotNames(after.Single(v => v.Name == running[1].Name)));
+
+            // Cancelled while a clone that never reports a host name is awaited: the wait ends
+            // at once instead of running out its timeout.
+            var waiting = Connect("vc-cancel-wait");
+            var silent = waiting.GetVm();
+            silent[0].Checked = true;
+            var waitCanceller = Task.Run(() =>
+            {
+                SpinWait.SpinUntil(() => silent[0].RunMessage?.StartsWith("5/6") == true);
+                waiting.GlobalCancellationToken.Cancel();
+            });
+
+            waiting.CheckRta(silent);
+
+            await waitCanceller;
+            Assert.Equal("ERROR: Timeout exceeded, code: 102", silent[0].RunMessage);
+            Assert.Equal(RunStatus.ERROR, silent[0].RunStatus);
         }
 
         [Fact]

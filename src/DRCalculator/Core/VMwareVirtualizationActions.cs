@@ -292,7 +292,7 @@ namespace QUAMEREL.DRCalculator.Core
         /// <summary>
         /// Polls every 1.5 s until the guest reports a host name (and, with fullCheck, network
         /// info). Throws TimeoutException once timeOut milliseconds pass without a host name; a
-        /// fourth refresh failure also ends the loop.
+        /// fourth refresh failure, or cancellation, also ends the loop.
         /// </summary>
         private void WaitForVirtualMachinePoweOn(VirtualMachine vm, int timeOut, bool fullCheck)
         {
@@ -303,7 +303,7 @@ namespace QUAMEREL.DRCalculator.Core
 
                 do
                 {
-                    Thread.Sleep(1500);
+                    Task.Delay(1500, GlobalCancellationToken.Token).Wait();
                     try
                     {
                         vm.UpdateViewData();
@@ -542,7 +542,8 @@ namespace QUAMEREL.DRCalculator.Core
                     }
                 };
 
-                // Cancelled during the group: machines in flight finish, the rest never start.
+                // Cancelled during the group: machines in flight stop at their guest wait, leaving
+                // their clone and snapshot to the next CleanUp; the rest never start.
                 try
                 {
                     Parallel.ForEach(group, paOptions, processVm);
