@@ -173,9 +173,8 @@ namespace QUAMEREL.DRCalculator.Core
                     vimClient.Connect(vmwServerName, CommunicationProtocol.Https, (ushort) port);
                 });
                 task.Wait(60000);
-                var completed = task.IsCompleted;
 
-                if (!completed)
+                if (!task.IsCompleted)
                 {
                     throw new Exception(Messages.exceptionVimClientTimeout);
                 }
@@ -425,7 +424,6 @@ namespace QUAMEREL.DRCalculator.Core
                 if (GlobalCancellationToken.IsCancellationRequested)
                     break;
 
-                var group = vmGroup;
                 var paOptions = new ParallelOptions { CancellationToken = GlobalCancellationToken.Token };
                 
                 Action<VMwareVm> processVm = (vm) =>
@@ -487,8 +485,6 @@ namespace QUAMEREL.DRCalculator.Core
                         {
                             if (dev is VirtualEthernetCard)
                             {
-                                var virtualDeviceConnectInfo = dev.Connectable;
-                                virtualDeviceConnectInfo.Connected = false;
                                 dev.Connectable.StartConnected = false;
                                 dev.Connectable.Connected = false;
                                 var configSpec = new VirtualDeviceConfigSpec
@@ -532,7 +528,7 @@ namespace QUAMEREL.DRCalculator.Core
                     }
                     catch (TimeoutException)
                     {
-                        vm.RunMessage = $"ERROR: Hearbeat not running";
+                        vm.RunMessage = "ERROR: Hearbeat not running";
                         vm.RunStatus = RunStatus.ERROR;
                     }
                     catch (Exception ex)
@@ -546,7 +542,7 @@ namespace QUAMEREL.DRCalculator.Core
                 // their clone and snapshot to the next CleanUp; the rest never start.
                 try
                 {
-                    Parallel.ForEach(group, paOptions, processVm);
+                    Parallel.ForEach(vmGroup, paOptions, processVm);
                 }
                 catch (OperationCanceledException)
                 {
