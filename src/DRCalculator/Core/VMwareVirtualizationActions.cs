@@ -131,8 +131,8 @@ namespace QUAMEREL.DRCalculator.Core
                 {
                     if (vimClient != null)
                     {
-                        var mor = vimClient.FindEntityViews(typeof (Datacenter), null, null, null);
-                        if (mor == null)
+                        var datacenters = vimClient.FindEntityViews(typeof (Datacenter), null, null, null);
+                        if (datacenters == null)
                             throw new Exception();
                         return;
                     }
